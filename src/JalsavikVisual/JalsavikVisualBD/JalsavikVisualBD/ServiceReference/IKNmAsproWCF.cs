@@ -18,7 +18,7 @@ namespace KNmAsproBD.ServiceReference
         [ServiceKnownType(typeof(object[])), OperationContract(Action="http://kactus/IKNmAsproWCF/AS_DataRequest", ReplyAction="http://kactus/IKNmAsproWCF/AS_DataRequestResponse")]
         object AS_DataRequest(string ProviderName, object[] Data);
         
-        [OperationContract(Action="http://kactus/IKNmAsproWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmAsproWCF/AS_GetProviderNamesResponse")]
+        [ServiceKnownType(typeof(object[])), OperationContract(Action="http://kactus/IKNmAsproWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmAsproWCF/AS_GetProviderNamesResponse")]
         object AS_GetProviderNames();
         
         [ServiceKnownType(typeof(object[])), OperationContract(Action="http://kactus/IKNmAsproWCF/AS_GetParams", ReplyAction="http://kactus/IKNmAsproWCF/AS_GetParamsResponse")]
