@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KNmAsproBD;
@@ -65,6 +66,13 @@ namespace KNmAsproBD.Tests
             return (object[])dataOut;
         }
 
+        //NUMEROS hace lenta una consulta (o un trigger), y el canal deja de esperarla al medio segundo
+        private static void Lento(KNmAspro aspro)
+        {
+            SQL(aspro, "CREATE TABLE IF NOT EXISTS NUMEROS AS WITH RECURSIVE N(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM N WHERE X < 600) SELECT X FROM N");
+            ((IContextChannel)typeof(KNmAspro).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aspro)).OperationTimeout = TimeSpan.FromSeconds(0.5);
+        }
+
         [Fact]
         public void ProgramLogin_DevuelveUsuario_YRechazaClaveVacia()
         {
@@ -76,6 +84,10 @@ namespace KNmAsproBD.Tests
             Assert.Equal(new object[] { "ana" }, dataOut);
             Assert.Equal(1, aspro.ProgramLogin(new object[] { "ana", "" }, out dataOut, out error));
             Assert.Equal("Usuario o contraseña no válidos", error);
+            //la sesión se cayó: el login no es válido
+            servidor.Reiniciar();
+            Assert.Equal(1, aspro.ProgramLogin(new object[] { "ana", "secreto" }, out dataOut, out error));
+            Assert.NotEmpty(error);
         }
 
         [Fact]
@@ -88,6 +100,10 @@ namespace KNmAsproBD.Tests
             string error;
             Assert.Equal(1, aspro.EjecutarSQL(new object[] { "SELEC 1" }, out dataOut, out error));
             Assert.Contains("syntax error", error);
+            //el servidor ya hizo el INSERT cuando vence el tiempo: no se ejecuta otra vez
+            Lento(aspro);
+            Assert.Throws<COMException>(() => aspro.EjecutarSQL(new object[] { "INSERT INTO SQL_PRUEBA VALUES (3, 'Eva'); SELECT count(*) FROM NUMEROS A, NUMEROS B, NUMEROS C" }, out dataOut, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, SQL(aspro, "SELECT count(*) FROM SQL_PRUEBA WHERE ID = 3"));
         }
 
         [Fact]
@@ -136,6 +152,11 @@ namespace KNmAsproBD.Tests
             object resultado = aspro.AS_ApplyUpdates("CAMBIOS", new object[] { new object[] { 3, null } }, -1, out errores, ref ownerData);
             Assert.Equal(1, errores);
             Assert.Contains("NOMBRE", (string)((object[])resultado)[0]);
+            //el servidor guarda el delta aunque el cliente deje de esperar: no se envía otra vez
+            SQL(aspro, "CREATE TABLE LENTOS (ID INTEGER, NOMBRE TEXT); CREATE TRIGGER LENTO AFTER INSERT ON LENTOS BEGIN SELECT count(*) FROM NUMEROS A, NUMEROS B, NUMEROS C; END");
+            Lento(aspro);
+            Assert.Throws<COMException>(() => aspro.AS_ApplyUpdates("LENTOS", new object[] { new object[] { 1, "Ana" } }, -1, out errores, ref ownerData));
+            Assert.Equal(new object[] { new object[] { 1L } }, SQL(aspro, "BEGIN IMMEDIATE; SELECT count(*) FROM LENTOS; COMMIT"));
         }
 
         [Fact]
@@ -226,9 +247,12 @@ namespace KNmAsproBD.Tests
             object ownerData = null;
             Assert.Equal(new object[] { new object[] { 1L, "Ana" } }, aspro.AS_GetRecords("RECONEXION", -1, out recsOut, 0, "", ref parametros, ref ownerData));
             servidor.Reiniciar();
+            //EjecutarSQL no se repite tras el TimeoutException de Mono, pero deja abierta la sesión nueva
+            object dataOut;
+            string error;
+            Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => aspro.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error)).Message);
             Assert.Equal(new object[] { new object[] { 1L, "Ana" } }, SQL(aspro, "SELECT * FROM RECONEXION"));
             servidor.Reiniciar();
-            object dataOut;
             COMException e = Assert.Throws<COMException>(() => aspro.Generic(new object[] { 1 }, out dataOut));
             Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
         }

@@ -105,17 +105,9 @@ namespace KNmAsproBD
             }
             catch (TimeoutException toutE)
             {
+                //el servidor pudo haber aplicado el delta: no se envía otra vez
                 InicializaServer();
-                object oReturn3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (oReturn3 == null)
-                {
-                    return (DBNull.Value);
-                }
-                else
-                {
-                    return (oReturn3);
-                }
-
+                throw (new COMException(toutE.GetType().FullName + Message));
             }
             catch (Exception m)
             {
@@ -354,13 +346,13 @@ namespace KNmAsproBD
             {
                 p_data_out = 0;
                 p_txtError = connE.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException toutE)
             {
                 p_data_out = 0;
                 p_txtError = toutE.Message;
-                return 0;
+                return 1;
             }
             catch (Exception m)
             {
@@ -569,14 +561,9 @@ namespace KNmAsproBD
             }
             catch (TimeoutException toutE)
             {
+                //el servidor pudo haber ejecutado el SQL: no se ejecuta otra vez
                 InicializaServer();
-                var pDataINArr = (object[])pDataIN;
-                object[] pDataOutArr;
-
-                int unNRetorno = com.EjecutarSQL(pDataINArr, out pDataOutArr, out pStError);
-
-                pDataOUT = pDataOutArr;
-                return unNRetorno;
+                throw (new COMException(toutE.GetType().FullName + "  " + Message));
             }
             catch (Exception m)
             {
