@@ -8,7 +8,7 @@ namespace KNmAsproBD
     [System.Runtime.InteropServices.ComVisible(true), System.Runtime.InteropServices.Guid("B6AA544E-566D-4110-BA28-830F9B5FA5CF")]
     public interface IKNmAspro
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
@@ -34,8 +34,8 @@ namespace KNmAsproBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public void Dispose()
@@ -59,7 +59,7 @@ namespace KNmAsproBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw (new COMException(g_Txterror));
@@ -571,12 +571,12 @@ namespace KNmAsproBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
 
-            com = new KactusDiscovery.ServiceWrapper<KNmAsproBD.ServiceReference.IKNmAsproWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<KNmAsproBD.ServiceReference.IKNmAsproWCF>(pStServidor, pStServicio).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

@@ -7,15 +7,14 @@ using System.ServiceModel.Description;
 
 namespace KactusDiscovery
 {
-    //canal al servidor de aplicaciones Kactus: net.tcp://{valueA}/{valueB}
-    //valueA es el servidor (host:puerto) y valueB el nombre del servicio
+    //canal al servidor de aplicaciones Kactus: net.tcp://{host:puerto}/{servicio}
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string pStServidor, string pStServicio)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + pStServidor + "/" + pStServicio));
             TiposConocidosBehavior.Aplicar(factory.Endpoint.Contract);
             Channel = factory.CreateChannel();
         }
