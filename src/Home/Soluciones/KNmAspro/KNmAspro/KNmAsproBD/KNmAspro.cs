@@ -140,7 +140,7 @@ namespace KNmAsproBD
                 arrParams[0] = Params;
             }
 
-            object oReturn; ;
+            object oReturn;
 
             try
             {               
@@ -481,11 +481,7 @@ namespace KNmAsproBD
             {
                 object[] pDataInArr = (object[])pDataIN;
 
-
-                int unNRetorno = com.GenerarRMT(pDataInArr);
-
-
-                return unNRetorno;
+                return com.GenerarRMT(pDataInArr);
             }
             catch (FaultException faultE)
             {
